@@ -15,6 +15,8 @@ static class OpenVpn
     const string Version = "2.6.14";
     static readonly object wl = new object();
     static StreamWriter mgmt;
+    static Socket client;
+    static int code;
     static Dictionary<string, List<string>> opt;
     static int bytecount;
     static bool released;
@@ -50,6 +52,7 @@ static class OpenVpn
         while (!l.Pending()) { if (DateTime.Now > until) return Fatal("MANAGEMENT: no client connected"); Thread.Sleep(50); }
         var c = l.AcceptTcpClient();
         l.Stop();
+        client = c.Client;
         Log("MANAGEMENT: Client connected from [AF_INET]" + c.Client.RemoteEndPoint);
         var ns = c.GetStream();
         mgmt = new StreamWriter(ns) { NewLine = "\r\n", AutoFlush = true };
@@ -59,7 +62,7 @@ static class OpenVpn
 
         var rd = new StreamReader(ns);
         string line;
-        while ((line = rd.ReadLine()) != null)
+        while ((line = ReadLine(rd)) != null)
         {
             var w = line.Trim().Split(' ');
             if (w[0] == "state") Send("SUCCESS: real-time state notification set to " + (w.Length > 1 ? w[1].ToUpper() : "ON"));
@@ -75,9 +78,16 @@ static class OpenVpn
             }
             else Send("ERROR: unknown command, enter 'help' for more options");
         }
-        // Unlike OpenVPN, the stand-in does not outlive the client that drives it.
-        Log("MANAGEMENT: Client disconnected, stand-in exiting");
-        return 0;
+        // Unlike OpenVPN, the stand-in does not outlive the client that drives it. A fatal error
+        // on the connect thread also ends here, by closing the management connection.
+        if (code == 0) Log("MANAGEMENT: Client disconnected, stand-in exiting");
+        return code;
+    }
+
+    static string ReadLine(StreamReader rd)
+    {
+        try { return rd.ReadLine(); }
+        catch (IOException) { return null; }
     }
 
     static void Release()
@@ -112,7 +122,8 @@ static class OpenVpn
                 Send(">PASSWORD:Verification Failed: 'Auth'");
                 Log("SIGTERM[soft,auth-failure] received, process exiting");
                 State("EXITING", "auth-failure", "");
-                Environment.Exit(1);
+                End();
+                return;
             }
         }
         Step("GET_CONFIG", "");
@@ -161,8 +172,15 @@ static class OpenVpn
     {
         Log(s);
         Log("Exiting due to fatal error");
-        Environment.Exit(1);
+        End();
         return 1;
+    }
+
+    /// Ends the process through Main: the management connection is closed, so its read loop stops.
+    static void End()
+    {
+        code = 1;
+        try { if (client != null) client.Shutdown(SocketShutdown.Both); } catch { }
     }
 
     static string Arg(string name, int i)
