@@ -232,6 +232,7 @@ namespace OvpnKlient.Tests
             var f = App.Open();
             try
             {
+                App.Until(() => App.On(() => App.Get<string>(f, "ovpnVersion")) != null);
                 App.Click(f, "btnSet");
                 var d = App.Dialog();
                 Assert.Contains("OpenVPN 2.6.14", App.Text(d));
