@@ -47,8 +47,9 @@ namespace OvpnKlient
             })
             {
                 var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Dock = DockStyle.Fill };
+                Label msg = null;
                 if (text != null)
-                    body.Controls.Add(new Label { Text = text, AutoSize = true, ForeColor = textColor, MaximumSize = new Size(S(420), 0), Margin = new Padding(0, 0, 0, S(12)) });
+                    body.Controls.Add(msg = new Label { Text = text, AutoSize = true, ForeColor = textColor, MaximumSize = new Size(S(420), 0), Margin = new Padding(0, 0, 0, S(12)) });
                 var boxes = new List<TextBox>();
                 for (int i = 0; labels != null && i < labels.Length; i++)
                 {
@@ -82,6 +83,8 @@ namespace OvpnKlient
                 }
                 body.Controls.Add(row);
                 f.Controls.Add(body);
+                // Mono's flow layout sizes a wrapped label as one line: the label keeps its wrapped size in the dialog's font.
+                if (msg != null) msg.MinimumSize = msg.GetPreferredSize(new Size(msg.MaximumSize.Width, 0));
 
                 if (f.ShowDialog(owner) != DialogResult.OK) return null;
                 var res = new List<string>();

@@ -95,7 +95,9 @@ namespace OvpnKlient.Tests
                 try
                 {
                     App.Click(f, "bSub");
-                    App.Answer(App.Dialog(), true, url, "");
+                    var d = App.Dialog();
+                    Assert.True(App.On(() => { var ok = (Control)d.AcceptButton; return d.DisplayRectangle.Contains(d.RectangleToClient(ok.RectangleToScreen(ok.ClientRectangle))); }));
+                    App.Answer(d, true, url, "");
                     App.Until(() => Store.All.Any(p => p.SubUrl == url));
                     Assert.Equal("Office", Store.All.Single(p => p.SubUrl == url).Name);
 
@@ -105,7 +107,7 @@ namespace OvpnKlient.Tests
 
                     App.Click(f, "bSub");
                     App.Answer(App.Dialog(), true, s.Url + "missing", "");
-                    var d = App.Dialog();
+                    d = App.Dialog();
                     Assert.Contains("HTTP 404", App.Text(d));
                     App.Answer(d, true);
                 }
