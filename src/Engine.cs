@@ -243,11 +243,19 @@ namespace OvpnKlient
                     WorkingDirectory = dir
                 };
                 busyHwid = null;
-                proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
-                proc.OutputDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
-                proc.ErrorDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
-                proc.Exited += (s, e) => OnExit();
-                proc.Start();
+                // Stop reads proc under the same lock: a Stop that came before this point ends the
+                // launch here, through the same cleanup as an exit, and OpenVPN is not started.
+                lock (lk)
+                {
+                    if (proc != null) proc.Dispose();
+                    proc = null;
+                    if (userStop) { OnExit(); return; }
+                    proc = new Process { StartInfo = psi, EnableRaisingEvents = true };
+                    proc.OutputDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
+                    proc.ErrorDataReceived += (s, e) => { if (e.Data != null) OnOut(e.Data); };
+                    proc.Exited += (s, e) => OnExit();
+                    proc.Start();
+                }
                 proc.BeginOutputReadLine();
                 proc.BeginErrorReadLine();
 
@@ -257,8 +265,9 @@ namespace OvpnKlient
                 {
                     // The connection is retried every 200 ms for up to 15 s, or until OpenVPN
                     // exits.
-                    try { var tc = new TcpClient(); tc.Connect(IPAddress.Loopback, port); mgmt = tc; break; }
-                    catch { Thread.Sleep(200); }
+                    var tc = new TcpClient();
+                    try { tc.Connect(IPAddress.Loopback, port); mgmt = tc; break; }
+                    catch { tc.Close(); Thread.Sleep(200); }
                 }
                 // If no connection was made, Exited, or a later exit, drives the cleanup and final
                 // state through OnExit.
@@ -311,9 +320,8 @@ namespace OvpnKlient
                     RemoteIp = p.Length > 4 ? p[4] : null;
                     if (p.Length > 2 && p[2] != "SUCCESS") Log("⚠ " + p[2]);
                     ConnectedAt = DateTime.Now;
-                    // The credentials file is removed as soon as the connection succeeds. Together
-                    // with --auth-nocache, this means a reconnect cannot reuse it.
-                    DeleteAuth();
+                    // The credentials file stays until OpenVPN exits: with --auth-nocache a
+                    // reconnect reads it again.
                     // Byte counting is requested again once connected so traffic figures keep
                     // flowing after the tunnel comes up.
                     Cmd("bytecount 1");
@@ -518,22 +526,19 @@ namespace OvpnKlient
             if (State == VpnState.Off) return;
             userStop = true;
             SetState(VpnState.Stopping, "STOP");
-            var p = proc;
+            Process p; lock (lk) p = proc;
             var th = new Thread(() =>
             {
                 try
                 {
                     var ev = exitEvt; if (ev != null) ev.Set();
                     // OpenVPN is first given time to exit on the event, then asked through
-                    // management, and killed only as a last step.
+                    // management, and killed only as a last step. Without a process yet, Launch
+                    // sees userStop and sets Off itself.
                     if (p != null && !p.WaitForExit(6000))
                     {
                         Cmd("signal SIGTERM");
                         if (!p.WaitForExit(4000)) p.Kill();
-                    }
-                    else if (p == null)
-                    {
-                        SetState(VpnState.Off, "EXIT");
                     }
                 }
                 catch { }

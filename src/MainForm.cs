@@ -46,6 +46,7 @@ namespace OvpnKlient
         System.Windows.Forms.Timer toastTimer;
 
         bool started;
+        bool refreshing;      // a subscription is refetched before connecting
         readonly List<string> pendingArgs = new List<string>();
 
         public MainForm(string[] args)
@@ -67,6 +68,8 @@ namespace OvpnKlient
             new System.Threading.Thread(() =>
             {
                 string v = Engine.OpenVpnVersion();
+                // UI() marshals only once the window's handle exists, so a quick answer waits for it.
+                while (!IsHandleCreated && !IsDisposed) System.Threading.Thread.Sleep(50);
                 UI(() => { ovpnVersion = v; ApplyTexts(); });
             }) { IsBackground = true }.Start();
         }
@@ -796,6 +799,8 @@ namespace OvpnKlient
         {
             // Any non-Off state, including connecting, makes this act as cancel/disconnect.
             if (eng.State != VpnState.Off) { eng.Stop(); return; }
+            // A press while the profile is refetched before connecting is ignored.
+            if (refreshing) return;
             var p = Selected();
             if (p == null)
             {
@@ -812,10 +817,11 @@ namespace OvpnKlient
             {
                 eng.Current = p;
                 lblState.Text = Lang.T("🔄 Täzelenýär…", "🔄 Обновление…");
+                refreshing = true;
                 new System.Threading.Thread(() =>
                 {
                     RefreshProfile(p);
-                    UI(() => { list.Invalidate(); StartEngine(p); });
+                    UI(() => { refreshing = false; list.Invalidate(); StartEngine(p); });
                 }) { IsBackground = true }.Start();
                 return;
             }

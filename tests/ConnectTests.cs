@@ -82,11 +82,28 @@ namespace OvpnKlient.Tests
                 Assert.Equal("secret", p.Pass);
                 Power(f);
                 App.Until(() => App.State(f) == VpnState.Connected, 30000);
-                Assert.False(File.Exists(Path.Combine(Paths.Run, "auth.txt")));
+                // A restart, as after a dropped connection, logs in again from the login file.
+                var at = Eng(f).ConnectedAt;
+                App.Call(Eng(f), "Cmd", "signal SIGUSR1");
+                App.Until(() => Eng(f).ConnectedAt != at || App.State(f) == VpnState.Off, 30000);
+                Assert.Equal(VpnState.Connected, App.State(f));
                 Power(f);
                 Off(f);
+                Assert.False(File.Exists(Path.Combine(Paths.Run, "auth.txt")));
             }
             finally { App.Exit(f); }
+        }
+
+        [Fact]
+        public void StopRightAfterStart_StartsNoOpenVpn()
+        {
+            var e = new Engine();
+            e.Start(App.Add("Quick"), null, null);
+            e.Stop();
+            App.Until(() => e.State == VpnState.Off);
+            System.Threading.Thread.Sleep(3000);
+            Assert.Equal(VpnState.Off, e.State);
+            Assert.Null(App.Get<Process>(e, "proc"));
         }
 
         [Fact]

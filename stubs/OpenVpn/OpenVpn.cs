@@ -20,6 +20,7 @@ static class OpenVpn
     static Dictionary<string, List<string>> opt;
     static int bytecount;
     static bool released;
+    static int session;
 
     static int Main(string[] args)
     {
@@ -76,6 +77,14 @@ static class OpenVpn
                 State("EXITING", "SIGTERM", "");
                 return 0;
             }
+            else if (line.Trim() == "signal SIGUSR1")
+            {
+                // A restart, as after a dropped connection: the connect sequence runs again.
+                Send("SUCCESS: signal SIGUSR1 thrown");
+                Log("SIGUSR1[hard,] received, process restarting");
+                State("RECONNECTING", "SIGUSR1", "");
+                new Thread(Connect) { IsBackground = true }.Start();
+            }
             else Send("ERROR: unknown command, enter 'help' for more options");
         }
         // Unlike OpenVPN, the stand-in does not outlive the client that drives it. A fatal error
@@ -99,6 +108,7 @@ static class OpenVpn
 
     static void Connect()
     {
+        int me = Interlocked.Increment(ref session);
         var remote = File.ReadAllLines(Arg("config", 0)).Select(s => s.Trim().Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
                          .FirstOrDefault(w => w.Length > 1 && (w[0] == "remote" || w[0] == "--remote"));
         if (remote == null) { Fatal("Options error: No remote specified"); return; }
@@ -115,6 +125,8 @@ static class OpenVpn
         var auth = Arg("auth-user-pass", 0);
         if (auth != null)
         {
+            // The login file is read on each connect, as OpenVPN does with --auth-nocache,
+            // which the client always passes.
             var a = File.Exists(auth) ? File.ReadAllLines(auth) : new string[0];
             if (a.Length < 2 || a[0].Trim().Length == 0 || a[1].Trim().Length == 0)
             {
@@ -136,7 +148,7 @@ static class OpenVpn
         // Counters of the stand-in's own: each report adds a little traffic in both directions.
         var rnd = new Random();
         long bin = 0, bout = 0;
-        while (true)
+        while (me == session)
         {
             int n = bytecount;
             Thread.Sleep(n > 0 ? n * 1000 : 500);
