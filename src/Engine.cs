@@ -32,7 +32,7 @@ namespace OvpnKlient
         public event Action Changed;
 
         Process proc;
-        System.Threading.EventWaitHandle exitEvt;   // --service: bu hadysa berlende OpenVPN ýapylýar
+        EventWaitHandle exitEvt;   // --service: bu hadysa berlende OpenVPN ýapylýar
         TcpClient mgmt;
         StreamWriter mgmtW;
         string cfgPath, authPath;
@@ -160,7 +160,7 @@ namespace OvpnKlient
                 {
                     inBlock = true; sb.Append(raw).Append('\n'); continue;
                 }
-                var key = (line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "");
+                var key = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
                 // Config options may be written with a leading "--", so both "--log" and "log"
                 // match Drop.
                 if (key.StartsWith("--")) key = key.Substring(2);
@@ -210,7 +210,7 @@ namespace OvpnKlient
                 string evName = "OVPNKlient_exit_" + Process.GetCurrentProcess().Id + "_" + Environment.TickCount;
                 // A manual-reset event stays signalled after Set, so OpenVPN still sees it even if
                 // it starts waiting late.
-                exitEvt = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, evName);
+                exitEvt = new EventWaitHandle(false, EventResetMode.ManualReset, evName);
 
                 var sb = new StringBuilder();
                 sb.Append("--service ").Append(evName).Append(" 0");
