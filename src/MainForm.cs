@@ -948,8 +948,7 @@ namespace OvpnKlient
                     // Growing for the log is limited to the working-area height, and the window
                     // moves up if its bottom would go off screen; maximized windows only toggle
                     // the panel.
-                    int want = Math.Min(Height + add, wa.Height);
-                    Height = want;
+                    Height = Math.Min(Height + add, wa.Height);
                     if (Bottom > wa.Bottom) Top = Math.Max(wa.Top, wa.Bottom - Height);
                 }
                 else Height = Math.Max(MinimumSize.Height, Height - add);
@@ -1052,13 +1051,13 @@ namespace OvpnKlient
             if (started) return;
             started = true;
 
-            if (!Settings.Has("lang") && !Array.Exists(pendingArgs.ToArray(), a => a == "--lang"))
+            if (!Settings.Has("lang") && !pendingArgs.Exists(a => a == "--lang"))
                 AskLanguage();
 
             // Autoconnect is skipped whenever any "--" option was passed, so scripted runs and
             // explicit commands are not mixed with an automatic connection.
             if (Settings.GetBool("autoconnect", false) && eng.State == VpnState.Off && Selected() != null
-                && !Array.Exists(pendingArgs.ToArray(), a => a.StartsWith("--")))
+                && !pendingArgs.Exists(a => a.StartsWith("--")))
                 Toggle();
 
             // The list is copied and cleared before handling, so a second OnStarted call could
@@ -1208,7 +1207,7 @@ namespace OvpnKlient
                 {
                     // Imports are queued onto the UI thread and not awaited; the 500 ms sleep
                     // gives them time to finish before counting.
-                    foreach (var f in t.Files) { string ff = f; UI(() => ImportFile(ff)); }
+                    foreach (var f in t.Files) UI(() => ImportFile(f));
                     if (t.Files.Count > 0) { System.Threading.Thread.Sleep(500); W("import-file: " + Store.All.Count + " profiles"); }
 
                     if (t.Sub != null)
