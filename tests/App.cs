@@ -35,7 +35,8 @@ namespace OvpnKlient.Tests
             t.IsBackground = true;
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
-            ready.WaitOne();
+            // The window thread ends without setting ready when the display cannot be opened.
+            Assert.True(ready.WaitOne(30000), "the UI thread did not start (no X display?)");
             host = h;
             Settings.Set("lang", "tm");
             Lang.Apply();
